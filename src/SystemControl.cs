@@ -3,7 +3,6 @@ using System.ServiceProcess;
 using System.Management;
 using CommonLib.Control;
 using DllMstrServiceMan;
-using CommonLib.EventNotifier;
 
 namespace MasterService
 {

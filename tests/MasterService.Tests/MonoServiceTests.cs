@@ -66,8 +66,8 @@ namespace MasterService.Tests
                 "control : 1eventType : 0",
                 "[INFO] [SystemControl] [Stop Recording Server Master Service]" })
             {
-                at = m_Output.ToString().IndexOf(expected, at, StringComparison.Ordinal);
-                Assert.True(at >= 0, "\"" + expected + "\" not in order in:\n" + m_Output);
+                at = Output().IndexOf(expected, at, StringComparison.Ordinal);
+                Assert.True(at >= 0, "\"" + expected + "\" not in order in:\n" + Output());
                 at += expected.Length;
             }
         }
@@ -90,11 +90,19 @@ namespace MasterService.Tests
             }
         }
 
+        private string Output()
+        {
+            lock (m_Output)
+            {
+                return m_Output.ToString();
+            }
+        }
+
         private void WaitFor(string text)
         {
-            for (int waited = 0; !m_Output.ToString().Contains(text); waited += 100)
+            for (int waited = 0; !Output().Contains(text); waited += 100)
             {
-                Assert.True(waited < 20000, "no \"" + text + "\" in:\n" + m_Output);
+                Assert.True(waited < 20000, "no \"" + text + "\" in:\n" + Output());
                 Thread.Sleep(100);
             }
         }

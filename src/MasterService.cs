@@ -119,7 +119,6 @@ namespace MasterService
             // here. Stop() then runs OnStop, which releases the licence and stops the manager.
             if (control == SERVICE_CONTROL_STOP || control == SERVICE_CONTROL_SHUTDOWN)
             {
-                CloseHandle(RegisterService);
                 UnregisterDeviceNotification(deviceEventHandle);
                 Stop();
             }
@@ -167,6 +166,7 @@ namespace MasterService
             Marshal.StructureToPtr(deviceInterface, buffer, true);
 
             deviceEventHandle = RegisterDeviceNotification(ServiceHandle, buffer, DBT_DEVTYP_DEVICEINTERFACE);
+            Marshal.FreeHGlobal(buffer);
         }
 
         private void UnRegisterDeviceNotification()

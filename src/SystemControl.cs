@@ -74,7 +74,12 @@ namespace MasterService
                         _control.Status == ServiceControllerStatus.PausePending ||
                         _control.Status == ServiceControllerStatus.Paused)
                     {
-                        _control.Start();
+                        if (_control.Status == ServiceControllerStatus.StopPending)
+                            _control.WaitForStatus(ServiceControllerStatus.Stopped);
+                        if (_control.Status == ServiceControllerStatus.Stopped)
+                            _control.Start();
+                        else if (_control.Status == ServiceControllerStatus.Paused || _control.Status == ServiceControllerStatus.PausePending)
+                            _control.Continue();
                         // This wait has no timeout, so the caller blocks until the service reaches
                         // Running.
                         _control.WaitForStatus(ServiceControllerStatus.Running);
@@ -113,7 +118,8 @@ namespace MasterService
                             _control.Status == ServiceControllerStatus.Paused
                             )
                         {
-                            _control.Stop();
+                            if (_control.Status != ServiceControllerStatus.StopPending)
+                                _control.Stop();
                             _control.WaitForStatus(ServiceControllerStatus.Stopped);
                         }
                     }

@@ -1,11 +1,10 @@
 /*
  * Stand-in for the Windows service control manager's control and device-notification calls
  * (advapi32 RegisterServiceCtrlHandlerEx, user32 RegisterDeviceNotification and
- * UnregisterDeviceNotification, kernel32 CloseHandle), built as the three libraries that Mono
- * looks up for those DLLs. When SCM_CONTROL_PIPE names a path, each line "CONTROL EVENTTYPE"
- * (decimal or 0x hex) written to that FIFO is delivered to the registered handler, as the control
- * manager delivers a control: "11 0x8000" device arrival, "11 0x8004" device removal complete,
- * "1 0" stop, "5 0" shutdown.
+ * UnregisterDeviceNotification), built as the two libraries that Mono looks up for those DLLs.
+ * When SCM_CONTROL_PIPE names a path, each line "CONTROL EVENTTYPE" (decimal or 0x hex) written to
+ * that FIFO is delivered to the registered handler, as the control manager delivers a control:
+ * "11 0x8000" device arrival, "11 0x8004" device removal complete, "1 0" stop, "5 0" shutdown.
  */
 #include <errno.h>
 #include <pthread.h>
@@ -72,9 +71,4 @@ void *RegisterDeviceNotification(void *recipient, void *filter, int flags)
 void *UnregisterDeviceNotification(void *notification)
 {
     return &handle;
-}
-
-int CloseHandle(void *object)
-{
-    return 1;
 }

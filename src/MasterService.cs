@@ -62,9 +62,9 @@ namespace MasterService
         public delegate int ServiceControlHandlerEx(int control, int eventType, IntPtr eventData, IntPtr context);
 
         [DllImport("user32.dll", SetLastError = true)]
-        public static extern IntPtr RegisterDeviceNotification(IntPtr IntPtr, IntPtr NotificationFilter, int Flags);
+        public static extern IntPtr RegisterDeviceNotification(IntPtr hRecipient, IntPtr NotificationFilter, int Flags);
         [DllImport("user32.dll", SetLastError = true)]
-        public static extern IntPtr UnregisterDeviceNotification(IntPtr IntPtr);
+        public static extern IntPtr UnregisterDeviceNotification(IntPtr Handle);
         [DllImport("advapi32.dll", SetLastError = true)]
         public static extern IntPtr RegisterServiceCtrlHandlerEx(string lpServiceName, ServiceControlHandlerEx cbex, IntPtr context);
         [DllImport("kernel32.dll", SetLastError = true)]

@@ -165,7 +165,7 @@ namespace MasterService
             buffer = Marshal.AllocHGlobal((IntPtr)apiSize);
             Marshal.StructureToPtr(deviceInterface, buffer, true);
 
-            deviceEventHandle = RegisterDeviceNotification(ServiceHandle, buffer, DBT_DEVTYP_DEVICEINTERFACE);
+            deviceEventHandle = RegisterDeviceNotification(ServiceHandle, buffer, DEVICE_NOTIFY_SERVICE_HANDLE | DEVICE_NOTIFY_ALL_INTERFACE_CLASSES);
             Marshal.FreeHGlobal(buffer);
         }
 

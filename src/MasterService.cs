@@ -161,8 +161,7 @@ namespace MasterService
             int apiSize = Marshal.SizeOf(deviceInterface);
             deviceInterface.dbcc_size = apiSize;
             deviceInterface.dbcc_devicetype = DBT_DEVTYP_DEVICEINTERFACE;
-            IntPtr buffer = (IntPtr) 0;
-            buffer = Marshal.AllocHGlobal((IntPtr)apiSize);
+            IntPtr buffer = Marshal.AllocHGlobal(apiSize);
             Marshal.StructureToPtr(deviceInterface, buffer, true);
 
             deviceEventHandle = RegisterDeviceNotification(ServiceHandle, buffer, DEVICE_NOTIFY_SERVICE_HANDLE | DEVICE_NOTIFY_ALL_INTERFACE_CLASSES);

@@ -45,7 +45,7 @@ namespace MasterService
         /// </summary>
         private ServiceControlHandlerEx usbCallback;
         private IntPtr deviceEventHandle;
-        private IntPtr RegisterService;
+        private IntPtr serviceStatusHandle;
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)] 
         public struct DEV_BROADCAST_DEVICEINTERFACE
@@ -153,7 +153,7 @@ namespace MasterService
             usbCallback = new ServiceControlHandlerEx(ServiceControlHandler);
             // Registering again replaces ServiceBase's handler, so from here on all controls go to
             // ServiceControlHandler.
-            RegisterService = RegisterServiceCtrlHandlerEx(ServiceName, usbCallback, IntPtr.Zero);
+            serviceStatusHandle = RegisterServiceCtrlHandlerEx(ServiceName, usbCallback, IntPtr.Zero);
 
             DEV_BROADCAST_DEVICEINTERFACE deviceInterface = new DEV_BROADCAST_DEVICEINTERFACE();
             // The size is 4 + 4 + 4 + 16 + 128 × 2 (Unicode chars) = 284 bytes. dbcc_size must
